@@ -41,7 +41,6 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
-        public Transform transform => gameObject.transform;
 
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
     }
@@ -136,7 +135,7 @@ namespace UnityEngine
         public Texture2D texture;
     }
 
-    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureFormat { RGBA32 }
 
     public enum TextureWrapMode { Repeat, Clamp }
 
