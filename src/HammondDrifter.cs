@@ -165,7 +165,7 @@ namespace HammondDrifter
             var byName = new Dictionary<string, int>();
             for (int i = 0; i < bones.Length; i++)
                 if (bones[i] && !byName.ContainsKey(bones[i].name)) byName[bones[i].name] = i;
-            var remap = names.Select(delegate (string n)
+            var remap = names.Select(n =>
             {
                 // Any file bone that the target lacks aborts the whole mesh rather than binding
                 // its vertices to a wrong bone.
@@ -215,10 +215,7 @@ namespace HammondDrifter
             // Bindposes follow the target renderer's bone array, not the file's bone list, because
             // the remapped weights index that array; a bone with no stored pose or a missing
             // transform falls back to identity.
-            mesh.bindposes = bones.Select(delegate (Transform t)
-            {
-                return t && bindposes.TryGetValue(t.name, out var m) ? m : Matrix4x4.identity;
-            }).ToArray();
+            mesh.bindposes = bones.Select(t => t && bindposes.TryGetValue(t.name, out var m) ? m : Matrix4x4.identity).ToArray();
             mesh.RecalculateTangents();
             mesh.RecalculateBounds();
             return mesh;
