@@ -191,11 +191,10 @@ namespace HammondDrifter
             var weights = new BoneWeight[vc];
             for (int i = 0; i < vc; i++)
             {
-                float w0 = r.ReadSingle(), w1 = r.ReadSingle(), w2 = r.ReadSingle(), w3 = r.ReadSingle();
                 weights[i] = new BoneWeight
                 {
                     boneIndex0 = each[i * 4], boneIndex1 = each[i * 4 + 1], boneIndex2 = each[i * 4 + 2], boneIndex3 = each[i * 4 + 3],
-                    weight0 = w0, weight1 = w1, weight2 = w2, weight3 = w3,
+                    weight0 = r.ReadSingle(), weight1 = r.ReadSingle(), weight2 = r.ReadSingle(), weight3 = r.ReadSingle(),
                 };
             }
             int ic = r.ReadInt32();
