@@ -183,17 +183,17 @@ namespace HammondDrifter
             for (int i = 0; i < vc; i++) uvs[i] = new Vector2(r.ReadSingle(), r.ReadSingle());
             // Four influence slots per vertex, stored as all indices first and then all weights,
             // e.g. 1000 vertices give 4000 indices followed by 4000 floats.
-            var each = new int[vc * 4];
+            var boneIndices = new int[vc * 4];
             // Bone indices in the file refer to the file's own bone list; remap turns each into
             // the index of the same-named bone on the target renderer, so an index past the file's
             // bone count throws here.
-            for (int i = 0; i < each.Length; i++) each[i] = remap[r.ReadInt32()];
+            for (int i = 0; i < boneIndices.Length; i++) boneIndices[i] = remap[r.ReadInt32()];
             var weights = new BoneWeight[vc];
             for (int i = 0; i < vc; i++)
             {
                 weights[i] = new BoneWeight
                 {
-                    boneIndex0 = each[i * 4], boneIndex1 = each[i * 4 + 1], boneIndex2 = each[i * 4 + 2], boneIndex3 = each[i * 4 + 3],
+                    boneIndex0 = boneIndices[i * 4], boneIndex1 = boneIndices[i * 4 + 1], boneIndex2 = boneIndices[i * 4 + 2], boneIndex3 = boneIndices[i * 4 + 3],
                     weight0 = r.ReadSingle(), weight1 = r.ReadSingle(), weight2 = r.ReadSingle(), weight3 = r.ReadSingle(),
                 };
             }
