@@ -205,7 +205,7 @@ namespace HammondDrifter
             // 16-bit index buffers can address only 65536 vertices, so a mesh with 65536 or more
             // vertices needs 32-bit indices; this must be set before the vertices and indices are
             // assigned.
-            if (vc > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            if (vc > ushort.MaxValue) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             mesh.vertices = verts;
             mesh.normals = normals;
             mesh.uv = uvs;
