@@ -10,13 +10,13 @@ namespace BepInEx
     {
         public string Name { get; }
 
-        public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
+        public BepInPlugin(string guid, string name, string version) => Name = name;
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) { }
+        public BepInDependency(string dependencyGuid) { }
     }
 
     public class BaseUnityPlugin : MonoBehaviour
